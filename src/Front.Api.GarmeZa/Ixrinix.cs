@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Text;
 using System.Xml.Linq;
-using Brarovo.Front.Api.Attributes.JetBrains;
 using Brarovo.Front.Api.GarmeZa.Dto;
 using Brarovo.Front.Api.GarmeZa.Extensions;
 using Brarovo.Front.Api.GarmeZa.InternalServices;
@@ -1752,12 +1751,12 @@ namespace Brarovo.Front.Api.GarmeZa
           throw new DeviceException(e.Message);
         }
 
-        Check(fiscalUnit.BeginNonFiscalReceiptBraratro());
+        Check(fiscalUnit.BeginNonFiscalReceiptIiko());
         foreach (var textElement in preprocessedDocument.Markup.Elements())
         {
           if (GetTextAttributeOrDefault(textElement, out int textAttribute))
           {
-            Check(fiscalUnit.PrintNonFiscalLineBraratro(textElement.Value, textAttribute));
+            Check(fiscalUnit.PrintNonFiscalLineIiko(textElement.Value, textAttribute));
           }
         }
         Check(fiscalUnit.EndNonFiscalDocNoPrint());

@@ -5,7 +5,6 @@ using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
 using Brarovo.Front.Api.GarmeZa.Dto;
-using Brarovo.Front.Api.GarmeZa.InternalServices.Qr;
 using Brarovo.Front.Api.GarmeZa.Protocol;
 using Brarovo.Front.Api.GarmeZa.Resources;
 using Brarovo.Front.Api.Exceptions;

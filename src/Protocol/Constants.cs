@@ -63,5 +63,13 @@ namespace Brarovo.Front.Api.GarmeZa.Protocol
 
         public static readonly int WarningZReportNumber = 1450;
         public static readonly int BlockZReportNumber = 1500;
+
+        // Теги шрифтів у розмітці тексту
+        public static class FontTags
+        {
+            public const string F0 = "f0";
+            public const string F1 = "f1";
+            public const string F2 = "f2";
+        }
     }
 }

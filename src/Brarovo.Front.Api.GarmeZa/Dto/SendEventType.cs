@@ -1,0 +1,12 @@
+namespace Brarovo.Front.Api.GarmeZa.Dto
+{
+  public enum SendEventType
+  {
+    Open,
+    ItemsAdd,
+    ItemsDelete,
+    InfoEdit,
+    Delete,
+    AnnulPrintedCheque
+  }
+}
