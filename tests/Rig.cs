@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Brarovo.Front.Api.Data.Cheques;
@@ -30,16 +29,13 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
         private readonly Stack<IDisposable> subscriptions = new Stack<IDisposable>();
         private int orderNumber;
 
-        [DllImport("FiscalUnit.dll")]
-        public static extern void StandInSetFault(int code);
-
         public Rig(bool start = true, CashRegisterSettings settings = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "garmeza-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("FISCALUNIT_TAPE", Path.Combine(Folder, "tape.txt"));
             Host.DataFolder = Path.Combine(Folder, "data");
-            Host.LogWriter = Log;
+            Host.LogWriter = Environment.GetEnvironmentVariable("RIG_LOG") != null ? Console.Out : (System.IO.TextWriter)Log;
             Host.CurrentUser = null;
             foreach (var list in new System.Collections.IList[] { Host.Orders, Host.Products, Host.PrintingDevices, Host.CashRegisters,
                          Host.ErrorMessages, Host.NotificationMessages, Host.PrintedDocuments, Host.Terminal.PointsOfSale })
@@ -59,7 +55,10 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
             Host.PrintingDevices.Add(new PrintingDeviceInfo { Id = DeviceId, Name = "Ixrinix" });
             Device = (Ixrinix)new IxrinixFactory().Create(DeviceId, settings ?? Settings());
             if (start)
+            {
                 Device.Start();
+                Host.ChangeCurrentUser(Cashier);
+            }
         }
 
         public string Folder { get; }
@@ -74,15 +73,20 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
         public string Tape => File.Exists(TapePath) ? File.ReadAllText(TapePath, Encoding.GetEncoding(1257)) : string.Empty;
         private string TapePath => Path.Combine(Folder, "tape.txt");
 
-        /// <summary>The factory's default settings, with the number settings named changed.</summary>
-        public static CashRegisterSettings Settings(params (string name, decimal value)[] changes)
+        /// <summary>The factory's default settings, with the settings named changed.</summary>
+        public static CashRegisterSettings Settings(params (string name, object value)[] changes)
         {
             var settings = (CashRegisterSettings)new IxrinixFactory().DefaultDeviceSettings;
-            settings.Settings = settings.Settings.Select(setting => changes.Any(c => c.name == setting.Name)
-                ? new DeviceNumberSetting { Name = setting.Name, Value = changes.First(c => c.name == setting.Name).value }
-                : setting).ToList();
+            settings.Settings = settings.Settings.Select(setting => changes.Where(c => c.name == setting.Name)
+                .Select(c => c.value is string text
+                    ? (DeviceSetting)new DeviceStringSetting { Name = c.name, Value = text }
+                    : new DeviceNumberSetting { Name = c.name, Value = Convert.ToDecimal(c.value) })
+                .DefaultIfEmpty(setting).Single()).ToList();
             return settings;
         }
+
+        /// <summary>Sets or clears (0) the fiscal printer stand-in's fault, an error code it answers with.</summary>
+        public static void Fault(int code) => Environment.SetEnvironmentVariable("FISCALUNIT_FAULT", code == 0 ? null : code.ToString());
 
         private T PluginMethod<T>(string name) where T : Delegate =>
             (T)typeof(IxrinixPlugin).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate(typeof(T), Plugin);
@@ -136,7 +140,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
             Plugin.Dispose();
             while (subscriptions.Any())
                 subscriptions.Pop().Dispose();
-            StandInSetFault(0);
+            Fault(0);
         }
     }
 }

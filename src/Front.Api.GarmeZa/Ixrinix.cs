@@ -1867,6 +1867,7 @@ namespace Brarovo.Front.Api.GarmeZa
             string.Empty,
             serviceProduct?.Number ?? sale.Code //Код товара
           ));
+          itemsPrinted++;
         }
 
         if (!string.IsNullOrWhiteSpace(sale.Comment))

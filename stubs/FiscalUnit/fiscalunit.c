@@ -1,7 +1,8 @@
 /* Stand-in for the Ixrinix fiscal printer and its driver FiscalUnit.dll (built as an ELF shared object under the
    name the plug-in loads). It keeps the printer's state in memory: the open document and its items, the cashier,
    the counters, the VAT table, payment names, header and footer; it prints to a tape file (path in the environment
-   variable FISCALUNIT_TAPE, default FiscalUnit.tape.txt in the working folder) and returns 0 or an error code. */
+   variable FISCALUNIT_TAPE, default FiscalUnit.tape.txt in the working folder) and returns 0 or an error code.
+   A printer fault (out of paper, cover open) is the error code in the environment variable FISCALUNIT_FAULT. */
 #include <math.h>
 #include <stdarg.h>
 #include <stdio.h>
@@ -40,7 +41,6 @@ static long long doc_deposits_in, doc_deposits_out;
 static char clerk[256];
 static long long cash, sales, refunds, deposits_in, deposits_out; /* in cents */
 static int next_document = 1, session = 1, zreports;
-static int fault;
 
 static long long cents(double value) { return llround(value * 100.0); }
 
@@ -60,8 +60,11 @@ static void tape(const char *format, ...)
 
 #define MONEY(value) (value) < 0 ? "-" : "", llabs(value) / 100, llabs(value) % 100
 
-/* Control of the stand-in itself: a non-zero code stands for a printer fault that every printing call returns. */
-void StandInSetFault(int code) { fault = code; }
+static int printer_fault(void)
+{
+    const char *code = getenv("FISCALUNIT_FAULT");
+    return code != NULL ? atoi(code) : 0;
+}
 
 static long long receipt_total(void)
 {
@@ -82,6 +85,7 @@ static int close_document(void)
 
 static int fill(int type, char *data, int len)
 {
+    int fault = printer_fault();
     char text[2048];
     int n = 0;
     memset(data, 0, len);
@@ -135,8 +139,8 @@ int SetClerk(int attribute, const char *name, int type, int print, int login)
 
 int ResetFiscal(void)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_NONE)
         tape("**** DOCUMENT CANCELLED ****");
     doc = DOC_NONE;
@@ -147,8 +151,8 @@ int ResetFiscal(void)
 
 int BeginFiscalReceipt(void)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_NONE)
         return ERR_DOC_OPEN;
     if (!clerk[0])
@@ -162,8 +166,8 @@ int BeginFiscalReceipt(void)
 int PrintRecNewItem(int position, const char *description, double quantity, double unit_price, int tax_id,
     const char *unit, int depart, int discount_type, double discount_amount, const char *discount_comment, const char *code)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_FISCAL)
         return ERR_NO_RECEIPT;
     if (tax_id < 0 || tax_id > 4)
@@ -183,8 +187,8 @@ int PrintRecNewItem(int position, const char *description, double quantity, doub
 
 int DiscountAdditionForItem(int discount_type, double amount)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_FISCAL || item_count == 0)
         return ERR_NO_RECEIPT;
     if (discount_type == 1)
@@ -195,8 +199,8 @@ int DiscountAdditionForItem(int discount_type, double amount)
 
 int PrintItemNewVoid(int position, int position_void)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_FISCAL)
         return ERR_NO_RECEIPT;
     for (int i = 0; i < item_count; i++)
@@ -210,8 +214,8 @@ int PrintItemNewVoid(int position, int position_void)
 
 int PrintCommentLine(const char *line, int attribute)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_FISCAL)
         return ERR_NO_RECEIPT;
     tape("    %s", line);
@@ -220,8 +224,8 @@ int PrintCommentLine(const char *line, int attribute)
 
 static int close_receipt(int refund, double *payments)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_FISCAL)
         return ERR_NO_RECEIPT;
     long long total = receipt_total(), paid = 0, non_cash = 0;
@@ -272,8 +276,8 @@ int GoodsReturnCurrEx(double cash_sum, double c1, double c2, double c3, double c
 
 int EndPreReceipt(void)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_FISCAL)
         return ERR_NO_RECEIPT;
     tape("BILL TOTAL %s%lld.%02lld", MONEY(receipt_total()));
@@ -283,8 +287,8 @@ int EndPreReceipt(void)
 
 static int begin_non_fiscal(int kind)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_NONE)
         return ERR_DOC_OPEN;
     doc = kind;
@@ -299,8 +303,8 @@ int BeginNonFiscalReceiptIIKO(void) { return begin_non_fiscal(DOC_NOPRINT); }
 
 static int non_fiscal_line(const char *line, int kind)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != kind)
         return ERR_NO_NONFISCAL;
     tape(kind == DOC_NONFISCAL ? "%s" : "| %s", line);
@@ -313,8 +317,8 @@ int PrintNonFiscalLineIIKO(const char *line, int attribute) { return non_fiscal_
 
 static int deposit(const char *name, double quantity, double price, int refund)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_NONFISCAL)
         return ERR_NO_NONFISCAL;
     long long sum = llround(quantity * price * 100.0);
@@ -331,8 +335,8 @@ int PrintDepositRefund(const char *name, double quantity, double price) { return
 
 int EndNonFiscalReceipt(void)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_NONFISCAL)
         return ERR_NO_NONFISCAL;
     if (doc_deposits_out > cash + doc_deposits_in)
@@ -346,8 +350,8 @@ int EndNonFiscalReceipt(void)
 
 int EndNonFiscalDocNoPrint(void)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_NOPRINT)
         return ERR_NO_NONFISCAL;
     tape("---- END #%d (NOT PRINTED) ----", next_document);
@@ -356,8 +360,8 @@ int EndNonFiscalDocNoPrint(void)
 
 static int money_move(int payment_id, double sum, int out)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_NONE)
         return ERR_CLOSE_DOC;
     if (payment_id != 0)
@@ -378,16 +382,16 @@ int MoneyOutCurr(int payment_id, double sum) { return money_move(payment_id, sum
 
 int OpenCashDrawer(void)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     tape("[cash drawer opened]");
     return 0;
 }
 
 static int report(int z)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc != DOC_NONE)
         return ERR_CLOSE_DOC;
     tape("==== %s REPORT #%d  session %d ====", z ? "Z" : "X", z ? zreports + 1 : next_document, session);
@@ -410,8 +414,8 @@ int PrintZReport(void) { return report(1); }
 
 int SendOrderEvent(const char *xml)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (!clerk[0])
         return ERR_NO_CLERK;
     tape("[order event, cashier %s]\n%s", clerk, xml);
@@ -420,8 +424,8 @@ int SendOrderEvent(const char *xml)
 
 int PrintQRCode(int size, int alignment, const char *data)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc == DOC_NONE)
         return ERR_NO_NONFISCAL;
     tape("[QR code size %d] %s", size, data);
@@ -430,8 +434,8 @@ int PrintQRCode(int size, int alignment, const char *data)
 
 int PrintBarCodeTG2480(int type, int hri, int height, int width, const char *code)
 {
-    if (fault)
-        return fault;
+    if (printer_fault())
+        return printer_fault();
     if (doc == DOC_NONE)
         return ERR_NO_NONFISCAL;
     tape("[barcode type %d] %s", type, code);

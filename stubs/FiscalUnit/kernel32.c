@@ -14,11 +14,11 @@ void *LoadLibrary(const char *name)
         char self[4096], path[4096];
         snprintf(self, sizeof self, "%s", info.dli_fname);
         snprintf(path, sizeof path, "%s/%s", dirname(self), name);
-        void *handle = dlopen(path, RTLD_NOW | RTLD_LOCAL);
+        void *handle = dlopen(path, RTLD_NOW | RTLD_LOCAL | RTLD_NODELETE);
         if (handle != NULL)
             return handle;
     }
-    return dlopen(name, RTLD_NOW | RTLD_LOCAL);
+    return dlopen(name, RTLD_NOW | RTLD_LOCAL | RTLD_NODELETE);
 }
 
 void *GetProcAddress(void *module, const char *name)

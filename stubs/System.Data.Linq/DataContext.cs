@@ -146,17 +146,19 @@ namespace System.Data.Linq
         private readonly Dictionary<string, (T entity, object[] values)> loaded = new Dictionary<string, (T, object[])>();
         private readonly List<T> inserts = new List<T>();
         private readonly List<T> deletes = new List<T>();
+        private readonly IQueryable<T> query;
 
         internal Table(DataContext context)
         {
             this.context = context;
+            query = new EnumerableQuery<T>(Rows());
         }
 
         public Type ElementType => typeof(T);
 
-        public Expression Expression => Expression.Constant(this);
+        public Expression Expression => query.Expression;
 
-        public IQueryProvider Provider => ((IQueryable)new EnumerableQuery<T>(this)).Provider;
+        public IQueryProvider Provider => query.Provider;
 
         public void InsertOnSubmit(T entity) => inserts.Add(entity);
 
@@ -165,6 +167,13 @@ namespace System.Data.Linq
         public IEnumerator<T> GetEnumerator() => Load().GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        // The rows as a plain sequence: Mono's query rewriter loops on a constant that is itself a queryable.
+        private IEnumerable<T> Rows()
+        {
+            foreach (var entity in Load())
+                yield return entity;
+        }
 
         private List<T> Load()
         {
