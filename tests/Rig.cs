@@ -35,7 +35,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("FISCALUNIT_TAPE", Path.Combine(Folder, "tape.txt"));
             Host.DataFolder = Path.Combine(Folder, "data");
-            Host.LogWriter = Environment.GetEnvironmentVariable("RIG_LOG") != null ? Console.Out : (System.IO.TextWriter)Log;
+            Host.LogWriter = Log;
             Host.CurrentUser = null;
             foreach (var list in new System.Collections.IList[] { Host.Orders, Host.Products, Host.PrintingDevices, Host.CashRegisters,
                          Host.ErrorMessages, Host.NotificationMessages, Host.PrintedDocuments, Host.Terminal.PointsOfSale })

@@ -214,6 +214,9 @@ namespace Brarovo.Front.Api.Host
                             : child.Name.LocalName == "f1" ? device.Font1Width : device.Font2Width;
                         AddLines(child.Name.LocalName, child.Value, align, width, result);
                         break;
+                    case "doc":
+                        Layout(child, align, device, result);
+                        break;
                     case "left":
                     case "right":
                     case "center":
