@@ -67,7 +67,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
         }
 
         [Fact]
-        public void StartReadsTheDeviceAndStopFreesTheDriver()
+        public void StartReadsTheDeviceAndRemoveFreesTheDriver()
         {
             using (var rig = new Rig())
             {
@@ -78,7 +78,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 Assert.Equal(8, rig.Device.GetQueryInfo().PaymentTypesInfo.Count);
                 Assert.Equal("Voucher", rig.Device.GetQueryInfo().PaymentTypesInfo.Single(p => p.Id == "2").Name);
 
-                rig.Device.Stop();
+                rig.Device.RemoveDevice();
 
                 Assert.Equal(State.NotInited, rig.Device.GetDeviceInfo().State);
                 Assert.Contains("FreeLibrary completed", rig.Log.ToString());

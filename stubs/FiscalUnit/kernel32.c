@@ -1,6 +1,7 @@
 /* Stand-in for Windows kernel32 under Mono (libkernel32.so, reached through the plug-in's dllmap): LoadLibrary,
    GetProcAddress and FreeLibrary on dlopen, dlsym and dlclose. LoadLibrary looks in this library's own folder
-   first, as Windows looks in the program's folder. */
+   first, as Windows looks in the program's folder. What it loads stays resident after FreeLibrary, as a printer keeps
+   its state while its driver is unloaded and loaded again. */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <libgen.h>
