@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Subjects;
 using System.Reflection;
-using System.Text;
 using System.Xml.Linq;
 using Brarovo.Front.Api.Attributes;
 using Brarovo.Front.Api.Data.Assortment;
