@@ -184,7 +184,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
             using (var rig = new Rig())
             {
                 rig.Device.DoZReport(null, new ZReportTask(), rig.Cashier, rig.View);
-                var made = int.Parse(System.Text.RegularExpressions.Regex.Match(rig.Log.ToString(), @"Z-report number: (\d+)").Groups[1].Value) + 1;
+                var made = int.Parse(System.Text.RegularExpressions.Regex.Match(rig.LogText, @"Z-report number: (\d+)").Groups[1].Value) + 1;
                 rig.Device.Setup(Rig.Settings(("WarningZReportValue", made), ("BlockZReportValue", made + 11)));
                 rig.Device.DoZReport(null, new ZReportTask(), rig.Cashier, rig.View);
                 rig.Device.DoZReport(null, new ZReportTask(), rig.Cashier, rig.View);
@@ -232,7 +232,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 rig.Device.PrintText(new PrintTextTask { Document = document }, rig.Cashier);
 
                 Assert.Matches(@"NON-FISCAL #\d+ ----\nLine zero\nLine one\nLine two\n\[barcode type 1\] 123456\n\[QR code size 6\] https://example.org\n---- END", rig.Tape);
-                Assert.DoesNotContain("pagecut not supported", rig.Log.ToString());
+                Assert.DoesNotContain("pagecut not supported", rig.LogText);
             }
         }
     }

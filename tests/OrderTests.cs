@@ -110,16 +110,13 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
 
                 Rig.Fault(1);
                 Rig.Host.ChangeCurrentUser(rig.Cashier);
-                Rig.Eventually(() => Services.Instance.EventUploader.LastUpdateErrorCode == 1);
-                order.Items.Add(rig.Item("Cake", 3m));
-                Rig.Host.ChangeOrder(order);
-                Rig.Eventually(() => Rig.Host.ErrorMessages.Any());
+                Rig.Eventually(() => rig.LogText.Split(new[] { "SendEvent failed" }, StringSplitOptions.None).Length > 2);
+                Assert.Equal(new[] { "Order events can't be sent to the fiscal register: Printer error: out of paper or cover open" }, Rig.Host.ErrorMessages);
                 Rig.Fault(0);
                 order.Items.Add(rig.Item("Soup", 4m));
                 Rig.Host.ChangeOrder(order);
                 Rig.Eventually(() => rig.SendEventsCount == 0);
 
-                Assert.Equal(new[] { "Order events can't be sent to the fiscal register: Printer error: out of paper or cover open" }, Rig.Host.ErrorMessages.Distinct());
                 Assert.Equal(new[] { "Order events are being sent to the fiscal register again." }, Rig.Host.NotificationMessages);
                 Assert.Contains("[order event, cashier Anna]", rig.Tape);
             }
@@ -139,7 +136,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
 
                 Assert.Contains("[order event, cashier Boris]", rig.Tape);
                 Assert.Contains("[order event, cashier Self-service cashier]", rig.Tape);
-                Assert.Contains("line1=Boris, type=0, print=False, login=False", rig.Log.ToString());
+                Assert.Contains("line1=Boris, type=0, print=False, login=False", rig.LogText);
             }
         }
 

@@ -16,12 +16,12 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
         {
             using (var rig = new Rig())
             {
-                Assert.Contains("No licence for module 21043918", rig.Log.ToString());
-                Assert.DoesNotContain("successfully registered", rig.Log.ToString());
+                Assert.Contains("No licence for module 21043918", rig.LogText);
+                Assert.DoesNotContain("successfully registered", rig.LogText);
 
                 rig.Plugin.Dispose();
 
-                Assert.Contains("FreeLibrary completed", rig.Log.ToString());
+                Assert.Contains("FreeLibrary completed", rig.LogText);
             }
         }
 
@@ -81,7 +81,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 rig.Device.RemoveDevice();
 
                 Assert.Equal(State.NotInited, rig.Device.GetDeviceInfo().State);
-                Assert.Contains("FreeLibrary completed", rig.Log.ToString());
+                Assert.Contains("FreeLibrary completed", rig.LogText);
             }
         }
 
@@ -93,7 +93,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 typeof(Notifications).GetMethod("SystemEvents_SessionEnding", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                     .Invoke(Services.Instance.Notifications, new object[] { null, new Microsoft.Win32.SessionEndingEventArgs(Microsoft.Win32.SessionEndReasons.SystemShutdown) });
 
-                Assert.Contains("FreeLibrary completed", rig.Log.ToString());
+                Assert.Contains("FreeLibrary completed", rig.LogText);
             }
         }
 

@@ -63,6 +63,14 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
 
         public string Folder { get; }
         public StringWriter Log { get; } = new StringWriter();
+        public string LogText
+        {
+            get
+            {
+                lock (Log)
+                    return Log.ToString();
+            }
+        }
         public IxrinixPlugin Plugin { get; }
         public Guid DeviceId { get; } = Guid.NewGuid();
         public Ixrinix Device { get; }
