@@ -210,7 +210,7 @@ namespace System.Data.Linq
             foreach (var entity in deletes)
             {
                 var values = meta.Values(entity);
-                Execute(transaction, $"DELETE FROM [{meta.Name}] WHERE {meta.KeyCondition}", meta.KeyValues(values));
+                Execute(transaction, $"DELETE FROM [{meta.Name}] WHERE {meta.KeyCondition}", values);
                 loaded.Remove(Key(values));
             }
 
@@ -220,8 +220,7 @@ namespace System.Data.Linq
                 if (!values.SequenceEqual(row.values))
                 {
                     var set = meta.Columns.Where(c => !c.IsPrimaryKey).Select(c => $"[{c.Name}] = {{{Array.IndexOf(meta.Columns, c)}}}");
-                    var keyCondition = string.Join(" AND ", meta.Columns.Where(c => c.IsPrimaryKey).Select(c => $"[{c.Name}] = {{{Array.IndexOf(meta.Columns, c)}}}"));
-                    Execute(transaction, $"UPDATE [{meta.Name}] SET {string.Join(", ", set)} WHERE {keyCondition}", values);
+                    Execute(transaction, $"UPDATE [{meta.Name}] SET {string.Join(", ", set)} WHERE {meta.KeyCondition}", values);
                     loaded[Key(values)] = (row.entity, values);
                 }
             }
@@ -271,12 +270,11 @@ namespace System.Data.Linq
                         .Where(member => member.GetCustomAttribute<ColumnAttribute>() != null)
                         .Select(member => new MetaColumn(member, member.GetCustomAttribute<ColumnAttribute>()))
                         .ToArray();
-                    var keys = columns.Where(c => c.IsPrimaryKey).ToList();
                     Tables.Add(type, table = new MetaTable
                     {
                         Name = type.GetCustomAttribute<TableAttribute>()?.Name ?? type.Name,
                         Columns = columns,
-                        KeyCondition = string.Join(" AND ", keys.Select((c, i) => $"[{c.Name}] = {{{i}}}"))
+                        KeyCondition = string.Join(" AND ", columns.Where(c => c.IsPrimaryKey).Select(c => $"[{c.Name}] = {{{Array.IndexOf(columns, c)}}}"))
                     });
                 }
                 return table;
@@ -284,8 +282,6 @@ namespace System.Data.Linq
         }
 
         public object[] Values(object entity) => Columns.Select(column => column.GetValue(entity)).ToArray();
-
-        public object[] KeyValues(object[] values) => values.Where((value, i) => Columns[i].IsPrimaryKey).ToArray();
     }
 
     internal sealed class MetaColumn
