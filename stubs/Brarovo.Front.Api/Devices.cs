@@ -91,8 +91,7 @@ namespace Brarovo.Front.Api.Data.Device.Settings
 
     public enum DeviceNumberSettingKind
     {
-        Integer,
-        Decimal
+        Integer
     }
 
     public sealed class DeviceNumberSetting : DeviceSetting
@@ -165,7 +164,6 @@ namespace Brarovo.Front.Api.Data.Device.Results
 
     public sealed class RequiredParameter
     {
-        public string Name { get; set; }
     }
 
     public sealed class SupportedCommand
