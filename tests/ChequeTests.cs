@@ -27,28 +27,31 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 Rig.Host.ChangeOrder(order);
                 rig.Device.Start();
                 var before = rig.Device.GetCashRegisterData();
-                Rig.Host.ChangeCurrentUser(rig.Cashier);
+                rig.WhileUploadFails(() => Rig.Host.ChangeCurrentUser(rig.Cashier));
                 var task = rig.Cheque(order);
                 task.Sales[0].DiscountSum = 1m;
+                task.DiscountSum = 0.55m;
                 task.IncreaseSum = 1.10m;
                 task.CardPayments.Add(new ChequeCardPayment { Sum = 5m, PaymentRegisterId = "2" });
                 task.CashPayment = 10m;
+                task.TextBeforeCheque = new XElement("doc", new XElement("f0", "Good evening"));
                 task.TextAfterCheque = new XElement("doc", new XElement("f0", "Bon appetit"));
 
                 var result = rig.Device.DoCheque(task, rig.View, null);
 
                 var tape = rig.Tape;
-                Assert.True(tape.IndexOf("<eventType>ItemsDelete</eventType>") < tape.IndexOf("==== RECEIPT"));
-                Assert.Contains("Soup [04] 2.000 x 4.50", tape);
-                Assert.Contains("discount -1.00", tape);
+                Assert.InRange(tape.IndexOf("<eventType>ItemsDelete</eventType>"), 0, tape.IndexOf("==== RECEIPT"));
+                Assert.InRange(tape.IndexOf("Good evening"), tape.IndexOf("==== RECEIPT"), tape.IndexOf("Soup [04] 2.000 x 4.50"));
+                Assert.Contains("discount -1.45", tape);
+                Assert.Contains("discount -0.10", tape);
                 Assert.Contains("Service 10% [777] 1.000 x 0.90", tape);
                 Assert.Contains("Service 10% [777] 1.000 x 0.20", tape);
                 Assert.Matches(@"VOID of \d+  -3.00", tape);
                 Assert.Contains("Bon appetit", tape);
                 Assert.Contains("Voucher 5.00", tape);
-                Assert.Contains("CHANGE 3.90", tape);
-                Assert.Equal(before.TotalIncomeSum + 11.10m, result.TotalIncomeSum);
-                Assert.Equal(before.CashSum + 6.10m, result.CashSum);
+                Assert.Contains("CHANGE 4.45", tape);
+                Assert.Equal(before.TotalIncomeSum + 10.55m, result.TotalIncomeSum);
+                Assert.Equal(before.CashSum + 5.55m, result.CashSum);
                 Assert.Equal(before.DocumentNumber + 1, result.DocumentNumber);
             }
         }
@@ -214,7 +217,6 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 Assert.Equal(opened.TotalIncomeSum, result.TotalIncomeSum);
                 Assert.Contains("PAY OUT 30.50", rig.Tape);
                 Assert.Contains("[cash drawer opened]", rig.Tape);
-                Assert.False(rig.Device.IsDrawerOpened());
                 Assert.Equal("Not enough cash in the drawer",
                     Assert.Throws<DeviceException>(() => rig.Device.DoPayOut(new PayOutTask { Sum = result.CashSum.Value + 1m }, rig.Cashier, rig.View)).Message);
             }

@@ -26,13 +26,56 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 Rig.Host.ChangeOrder(order);
                 Rig.Eventually(() => rig.SendEventsCount == 0);
 
-                var events = XDocument.Parse("<t>" + string.Join("", rig.Tape.Split('\n').Where(l => !l.StartsWith("["))) + "</t>").Root.Elements("r").ToList();
+                var events = rig.UploadedEvents;
                 Assert.Equal(new[] { "Open", "ItemsAdd", "ItemsAdd", "ItemsAdd" }, events.Select(e => e.Element("eventType").Value));
                 Assert.Equal(new[] { "0.00", "2.00", "6.00", "9.50" }, events.Select(e => e.Element("resultSum").Value));
                 Assert.Equal("Tea 2.000 4.00", string.Join(" ", events[2].Descendants("i").Single().Elements().Where(x => x.Name != "code" && x.Name != "price").Select(x => x.Value)));
                 Assert.Equal("Main: 5", events[0].Element("table").Value);
                 Assert.Equal("Anna", events[3].Element("userName").Value);
                 Assert.Equal(9.5m, Services.Instance.Storage.TryGetOrderState(order.Id).ResultSum);
+            }
+        }
+
+        [Fact]
+        public void ModifiersCompoundHalvesServiceDiscountsAndSectionsReachTheEventsAndTheCancellationCheque()
+        {
+            using (var rig = new Rig())
+            {
+                var steak = rig.Item("Steak", 10m);
+                var pepper = rig.Item("Pepper", 0.5m);
+                steak.AssignedModifiers.AddRange(new[] { rig.Item("Sauce", 1m), pepper });
+                ((TerminalsGroup)rig.Section.TerminalsGroup).FiscalSectionMap[steak.Product.CookingPlaceType.Id] = 3;
+                var pizza = new OrderCompoundItem { Kitchen = rig.Section, PrimaryComponent = rig.Item("Margherita", 8m, 0.5m), SecondaryComponent = rig.Item("Diavola", 10m, 0.5m) };
+                var delivery = new OrderServiceItem { Service = new Product { Name = "Delivery", Number = "900", Price = 3m }, Kitchen = rig.Section, TaxPercent = 21m };
+                var order = rig.Order(steak);
+                order.Items.AddRange(new IOrderRootItem[] { pizza, delivery });
+                var discount = new AppliedDiscount();
+                discount.DiscountSumByOrderItemId[steak.Id] = 1m;
+                var increase = new AppliedDiscount();
+                increase.DiscountSumByOrderItemId[delivery.Id] = -0.5m;
+                order.AppliedDiscounts.AddRange(new[] { discount, increase });
+                Rig.Host.ChangeOrder(order);
+                pepper.Deleted = true;
+                pepper.DeletionMethod = new DeletionMethod { Comment = "Too hot" };
+                Rig.Host.ChangeOrder(order);
+                Rig.Eventually(() => rig.SendEventsCount == 0);
+
+                var events = rig.UploadedEvents;
+                Assert.Equal(new[] { "Steak 05 1.000 10.00 10.00 9.00", "Sauce 05 1.000 1.00 1.00", "Pepper 06 1.000 0.50 0.50",
+                        "Margherita 010 0.500 8.00 4.00", "Diavola 07 0.500 10.00 5.00", "Delivery 900 1.000 3.50 3.50" },
+                    events[1].Descendants("i").Select(i => string.Join(" ", i.Elements().Select(x => x.Value))));
+                Assert.Equal("23.00", events[1].Element("resultSum").Value);
+                Assert.Equal("Pepper 06 1.000 0.50 0.50 Too hot", string.Join(" ", events[2].Element("deletedItems").Element("i").Elements().Select(x => x.Value)));
+                Assert.Equal("22.50", events[2].Element("resultSum").Value);
+
+                order.Status = OrderStatus.Deleted;
+                Rig.Host.ChangeOrder(order);
+
+                var cheque = rig.Tape.Substring(rig.Tape.LastIndexOf("==== RECEIPT"));
+                Assert.Matches(@"Steak \[05\] 1.000 x 10.00  VAT0  dept 3\n +discount -1.00\n", cheque);
+                Assert.Matches(@"Delivery \[900\] 1.000 x 3.50 ", cheque);
+                Assert.Matches(@" (\d+) Pepper [^\n]+\n[^\n]+\n +\d+ VOID of \1  -0.50\n\*\*\*\* DOCUMENT CANCELLED", cheque);
+                Assert.Single(System.Text.RegularExpressions.Regex.Matches(cheque, "VOID"));
             }
         }
 
@@ -110,7 +153,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
 
                 Rig.Fault(1);
                 Rig.Host.ChangeCurrentUser(rig.Cashier);
-                Rig.Eventually(() => rig.LogText.Split(new[] { "SendEvent failed" }, StringSplitOptions.None).Length > 2);
+                Rig.Eventually(() => rig.FailedUploads > 1);
                 Assert.Equal(new[] { "Order events can't be sent to the fiscal register: Printer error: out of paper or cover open" }, Rig.Host.ErrorMessages);
                 Rig.Fault(0);
                 order.Items.Add(rig.Item("Soup", 4m));
@@ -152,22 +195,38 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 Assert.Equal(new[] { "Printer: OK", "Fiscal memory: OK", "Error mask: 0", "Unsent order events: 0" }, status);
                 Assert.Equal(new[] { "Printer: error", "Fiscal memory: OK", "Extended error: (1) Printer error: out of paper or cover open", "Error mask: 1", "  Printer error", "Unsent order events: 0" }, faulty);
                 Assert.Throws<ArgumentException>(() => rig.Device.DirectIo(new DirectIoTask { Command = new SupportedCommand("Reboot", "") }, rig.Cashier));
+                rig.WhileUploadFails(() => Rig.Host.ChangeOrder(rig.Order(rig.Item("Tea", 2m))));
+                Assert.Equal(new[] { "Unsent order events: 2", "Last order event upload error: (1) Printer error: out of paper or cover open" },
+                    rig.Device.DirectIo(new DirectIoTask { Command = new SupportedCommand("GetStatus", "") }, rig.Cashier).Document.Lines.Skip(3));
             }
         }
 
         [Fact]
-        public void BeforeDeleteServiceChequeAndBillWaitForEventsAndAreCancelledOnDeviceError()
+        public void BeforeDeleteServiceChequeAndBillWaitForTheOrderEvents()
+        {
+            using (var rig = new Rig())
+            {
+                var order = rig.Order();
+                foreach (var operation in new Func<bool>[] { () => Rig.Host.DeleteOrder(order, rig.Cashier, rig.View),
+                             () => Rig.Host.PrintServiceCheque(order, rig.Cashier, rig.View), () => Rig.Host.PrintBill(order, rig.Cashier, rig.View) })
+                {
+                    order.Items.Add(rig.Item("Tea", 2m));
+                    rig.WhileUploadFails(() => Rig.Host.ChangeOrder(order));
+
+                    Assert.True(operation());
+                    Assert.Equal(0, rig.SendEventsCount);
+                }
+            }
+        }
+
+        [Fact]
+        public void BeforeDeleteServiceChequeAndBillAreCancelledWhenNotStartedOrOnDeviceError()
         {
             using (var rig = new Rig(start: false))
             {
                 var order = rig.Order(rig.Item("Tea", 2m));
                 Assert.False(Rig.Host.DeleteOrder(order, rig.Cashier, rig.View));
                 rig.Device.Start();
-                Rig.Host.ChangeCurrentUser(rig.Cashier);
-                Rig.Host.ChangeOrder(order);
-
-                Assert.True(Rig.Host.PrintBill(order, rig.Cashier, rig.View));
-                Assert.Equal(0, rig.SendEventsCount);
                 Rig.Fault(1);
                 Assert.False(Rig.Host.DeleteOrder(order, rig.Cashier, rig.View));
                 Assert.False(Rig.Host.PrintServiceCheque(order, rig.Cashier, rig.View));
@@ -205,18 +264,22 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
             using (var rig = new Rig())
             {
                 var kitchen = new PrintingDeviceInfo { Name = "Kitchen", Font0Width = 32 };
-                Rig.Host.PrintingDevices.Add(kitchen);
+                var till = new PrintingDeviceInfo { Name = "Till" };
+                Rig.Host.PrintingDevices.AddRange(new[] { kitchen, till });
+                Rig.Host.CashRegisters.Add(new CashRegisterInfo { Id = till.Id });
                 var document = new XElement("doc", new XElement("center", "KITCHEN ORDER"), new XElement("f1", "Soup x2"));
 
                 Assert.True(Rig.Host.PrintTextDocument(kitchen.Id, document));
                 var tape = rig.Tape;
                 Assert.True(Rig.Host.PrintTextDocument(rig.DeviceId, document));
+                Assert.True(Rig.Host.PrintTextDocument(till.Id, document));
 
                 Assert.Matches(@"NOT PRINTED ----\n\| +KITCHEN ORDER\n\| Soup x2\n---- END #\d+ \(NOT PRINTED\)", tape);
                 Assert.Equal(tape, rig.Tape);
                 var printed = Rig.Host.PrintedDocuments.Select(p => string.Join("|", p.markup.Elements().Select(e => e.Value.Trim()))).ToList();
                 Assert.Equal("IXRINIX DEMO RESTAURANT|Riga, Brivibas iela 1|VAT reg. LV40000000000|KITCHEN ORDER|Soup x2|Thank you!|Welcome back", printed[0]);
                 Assert.Equal("KITCHEN ORDER|Soup x2", printed[1]);
+                Assert.Equal(printed[1], printed[2]);
             }
         }
     }

@@ -98,7 +98,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
         }
 
         [Fact]
-        public void CultureChangeSetsThreadCulturesAndBillPosResolvesToTheFirstPointOfSale()
+        public void CultureChangeSetsThreadCultures()
         {
             using (var rig = new Rig(start: false))
             {
@@ -109,7 +109,6 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
 
                     Assert.Equal("lv-LV", CultureInfo.CurrentCulture.Name);
                     Assert.Equal("en-GB", CultureInfo.CurrentUICulture.Name);
-                    Assert.Same(rig.PointOfSale, Rig.Host.BillChequePosResolving.Resolve(rig.Order()));
                 }
                 finally
                 {

@@ -6,6 +6,8 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using Brarovo.Front.Api.Data.Cheques;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Device.Settings;
@@ -46,7 +48,6 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
             Plugin = new IxrinixPlugin();
             Services.Instance.Init();
             subscriptions.Push(Services.Instance);
-            subscriptions.Push(PluginContext.Notifications.BillChequePosResolving.Subscribe(_ => PointOfSale));
             subscriptions.Push(Services.Instance.Notifications.SubscribeOrderChanged(PluginMethod<Func<EntityChangedEventArgs<IOrder>, bool>>("OrderChanged")));
             var reinitializeCulture = PluginMethod<Action<CultureInfo, CultureInfo>>("ReinitializeCultureSubscribe");
             subscriptions.Push(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc => reinitializeCulture(xc.Item1, xc.Item2)));
@@ -95,6 +96,26 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
 
         /// <summary>Sets or clears (0) the fiscal printer stand-in's fault, an error code it answers with.</summary>
         public static void Fault(int code) => Environment.SetEnvironmentVariable("FISCALUNIT_FAULT", code == 0 ? null : code.ToString());
+
+        /// <summary>
+        /// Does the change while the printer is faulty, until an upload of order events has failed and the uploader is
+        /// idle: the events stay queued till its retry seconds later, unless something waits for them.
+        /// </summary>
+        public void WhileUploadFails(Action change)
+        {
+            var failed = FailedUploads;
+            var worker = typeof(EventUploader).GetField("workerTask", BindingFlags.NonPublic | BindingFlags.Instance);
+            Fault(1);
+            change();
+            Eventually(() => FailedUploads > failed && ((Task)worker.GetValue(Services.Instance.EventUploader)).IsCompleted);
+            Fault(0);
+        }
+
+        public int FailedUploads => LogText.Split(new[] { "SendEvent failed" }, StringSplitOptions.None).Length - 1;
+
+        /// <summary>The order events on the tape, when it holds nothing else.</summary>
+        public List<XElement> UploadedEvents =>
+            XDocument.Parse("<t>" + string.Join("", Tape.Split('\n').Where(l => !l.StartsWith("["))) + "</t>").Root.Elements("r").ToList();
 
         private T PluginMethod<T>(string name) where T : Delegate =>
             (T)typeof(IxrinixPlugin).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate(typeof(T), Plugin);
