@@ -100,7 +100,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
         [Fact]
         public void CultureChangeSetsThreadCultures()
         {
-            using (var rig = new Rig(start: false))
+            using (new Rig(start: false))
             {
                 var before = CultureInfo.CurrentCulture;
                 try

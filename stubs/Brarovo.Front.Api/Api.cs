@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Reactive.Disposables;
 using Brarovo.Front.Api.Data.Assortment;
 using Brarovo.Front.Api.Data.Common;
 using Brarovo.Front.Api.Data.Device;
@@ -75,40 +76,13 @@ namespace Brarovo.Front.Api
         string GetDataStorageDirectoryPath();
     }
 
-    /// <summary>Asks the subscribed resolver which point of sale a bill of an order goes to.</summary>
+    /// <summary>
+    /// Where the host asks which point of sale a bill of an order goes to. The plug-in subscribes only past the
+    /// licence check, which the stand-in host always refuses, so nothing here asks.
+    /// </summary>
     public sealed class BillChequePosResolving
     {
-        private readonly List<Func<IOrder, IPointOfSale>> resolvers = new List<Func<IOrder, IPointOfSale>>();
-
-        public IDisposable Subscribe(Func<IOrder, IPointOfSale> resolver)
-        {
-            resolvers.Add(resolver);
-            return new Unsubscriber(() => resolvers.Remove(resolver));
-        }
-
-        public IPointOfSale Resolve(IOrder order)
-        {
-            foreach (var resolver in resolvers)
-            {
-                var pointOfSale = resolver(order);
-                if (pointOfSale != null)
-                    return pointOfSale;
-            }
-            return null;
-        }
-
-        private sealed class Unsubscriber : IDisposable
-        {
-            private Action action;
-
-            public Unsubscriber(Action action) => this.action = action;
-
-            public void Dispose()
-            {
-                action?.Invoke();
-                action = null;
-            }
-        }
+        public IDisposable Subscribe(Func<IOrder, IPointOfSale> resolver) => Disposable.Empty;
     }
 }
 

@@ -164,9 +164,8 @@ namespace Brarovo.Front.Api.Host
 
         public IDisposable RegisterBeforePrintDocumentHandler(Func<(Guid printingDeviceInfoId, Document document), TextDocumentExtensions> handler)
         {
-            Func<(Guid, Document), TextDocumentExtensions> func = x => handler(x);
-            beforePrintHandlers.Add(func);
-            return System.Reactive.Disposables.Disposable.Create(() => beforePrintHandlers.Remove(func));
+            beforePrintHandlers.Add(handler);
+            return System.Reactive.Disposables.Disposable.Create(() => beforePrintHandlers.Remove(handler));
         }
 
         public void AddErrorMessage(string message, string source, TimeSpan timeout)

@@ -12,7 +12,7 @@
 #define ERR_PRINTER 0x01      /* out of paper or cover open */
 #define ERR_NO_RECEIPT 0x10   /* no fiscal receipt is open */
 #define ERR_DOC_OPEN 0x11     /* a document is already open */
-#define ERR_SHORT_PAY 0x12    /* payments less than the total */
+#define ERR_SHORT_PAY 0x12    /* payments less than the total, or non-cash payments more than it */
 #define ERR_NO_CASH 0x13      /* not enough cash in the drawer */
 #define ERR_CLOSE_DOC 0x14    /* a document is open: close or cancel it first */
 #define ERR_VAT 0x15          /* VAT id not programmed */
