@@ -30,6 +30,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 rig.WhileUploadFails(() => Rig.Host.ChangeCurrentUser(rig.Cashier));
                 var task = rig.Cheque(order);
                 task.Sales[0].DiscountSum = 1m;
+                task.Sales[1].Comment = "No sugar";
                 task.DiscountSum = 0.55m;
                 task.IncreaseSum = 1.10m;
                 task.CardPayments.Add(new ChequeCardPayment { Sum = 5m, PaymentRegisterId = "2" });
@@ -42,6 +43,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 var tape = rig.Tape;
                 Assert.InRange(tape.IndexOf("<eventType>ItemsDelete</eventType>"), 0, tape.IndexOf("==== RECEIPT"));
                 Assert.InRange(tape.IndexOf("Good evening"), tape.IndexOf("==== RECEIPT"), tape.IndexOf("Soup [04] 2.000 x 4.50"));
+                Assert.InRange(tape.IndexOf("    No sugar"), tape.IndexOf("Tea ["), tape.IndexOf("Bon appetit"));
                 Assert.Contains("discount -1.45", tape);
                 Assert.Contains("discount -0.10", tape);
                 Assert.Contains("Service 10% [777] 1.000 x 0.90", tape);

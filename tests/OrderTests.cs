@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using Brarovo.Front.Api.Data.Device.Results;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Orders;
+using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.GarmeZa.Dto;
 using Brarovo.Front.Api.GarmeZa.InternalServices;
 using Brarovo.Front.Api.Host;
@@ -57,6 +58,8 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 Rig.Host.ChangeOrder(order);
                 pepper.Deleted = true;
                 pepper.DeletionMethod = new DeletionMethod { Comment = "Too hot" };
+                pizza.Deleted = true;
+                pizza.DeletionMethod = new DeletionMethod { Comment = "Cold" };
                 Rig.Host.ChangeOrder(order);
                 Rig.Eventually(() => rig.SendEventsCount == 0);
 
@@ -65,8 +68,9 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                         "Margherita 010 0.500 8.00 4.00", "Diavola 07 0.500 10.00 5.00", "Delivery 900 1.000 3.50 3.50" },
                     events[1].Descendants("i").Select(i => string.Join(" ", i.Elements().Select(x => x.Value))));
                 Assert.Equal("23.00", events[1].Element("resultSum").Value);
-                Assert.Equal("Pepper 06 1.000 0.50 0.50 Too hot", string.Join(" ", events[2].Element("deletedItems").Element("i").Elements().Select(x => x.Value)));
-                Assert.Equal("22.50", events[2].Element("resultSum").Value);
+                Assert.Equal(new[] { "Pepper 06 1.000 0.50 0.50 Too hot", "Margherita 010 0.500 8.00 4.00 Cold", "Diavola 07 0.500 10.00 5.00 Cold" },
+                    events[2].Element("deletedItems").Elements("i").Select(i => string.Join(" ", i.Elements().Select(x => x.Value))));
+                Assert.Equal("13.50", events[2].Element("resultSum").Value);
 
                 order.Status = OrderStatus.Deleted;
                 Rig.Host.ChangeOrder(order);
@@ -74,8 +78,9 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
                 var cheque = rig.Tape.Substring(rig.Tape.LastIndexOf("==== RECEIPT"));
                 Assert.Matches(@"Steak \[05\] 1.000 x 10.00  VAT0  dept 3\n +discount -1.00\n", cheque);
                 Assert.Matches(@"Delivery \[900\] 1.000 x 3.50 ", cheque);
-                Assert.Matches(@" (\d+) Pepper [^\n]+\n[^\n]+\n +\d+ VOID of \1  -0.50\n\*\*\*\* DOCUMENT CANCELLED", cheque);
-                Assert.Single(System.Text.RegularExpressions.Regex.Matches(cheque, "VOID"));
+                Assert.Matches(@" (\d+) Pepper [^\n]+\n[^\n]+\n +\d+ VOID of \1  -0.50\n", cheque);
+                Assert.Matches(@" (\d+) Diavola [^\n]+\n[^\n]+\n +\d+ VOID of \1  -5.00\n\*\*\*\* DOCUMENT CANCELLED", cheque);
+                Assert.Equal(3, System.Text.RegularExpressions.Regex.Matches(cheque, "VOID").Count);
             }
         }
 
@@ -112,7 +117,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
 
             Assert.Equal("Open  0  ; ItemsAdd 0 5.6 0.4 Teax2=4/3.6,Soupx1=2/", Describe(null, opened));
             Assert.Equal("ItemsAdd 5.6 8  Teax1=2.4/", Describe(opened, State("1", moreTea, soup)));
-            Assert.Equal("ItemsDelete 5.6 7.6 0.4 Teax1=2/; InfoEdit 7.6 7 -1 ", Describe(opened, State("1", lessTeaDearer, soup)));
+            Assert.Equal("ItemsDelete 5.6 3.6 0.4 Teax1=2/; InfoEdit 3.6 7 -1 ", Describe(opened, State("1", lessTeaDearer, soup)));
             Assert.Equal("ItemsDelete 5.6 3.6 0.4 Soupx1=2/", Describe(opened, State("1", tea, deletedSoup)));
             Assert.Equal("InfoEdit  5.6 0.4 ", Describe(opened, State("2", tea, soup)));
             Assert.Equal("ItemsDelete 5.6 3.6 0.4 Soupx1=2/; AnnulPrintedCheque  0  ", Describe(opened, deleted));
@@ -162,6 +167,24 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
 
                 Assert.Equal(new[] { "Order events are being sent to the fiscal register again." }, Rig.Host.NotificationMessages);
                 Assert.Contains("[order event, cashier Anna]", rig.Tape);
+            }
+        }
+
+        [Fact]
+        public void CancelledWaitLeavesTheRetryOfOtherEventsRunning()
+        {
+            using (new Rig())
+            {
+                var uploader = new EventUploader();
+                uploader.SetCashierName("Anna");
+                var attempts = 0;
+                uploader.StartUploadRequest(() => attempts < 3 ? new SendEventDto() : null,
+                    dto => { if (++attempts < 3) throw new DeviceException("Printer error"); }, () => false, EventUploader.UploadPriority.Background);
+                Rig.Eventually(() => attempts == 2);
+                var cancelled = uploader.StartUploadRequest(() => new SendEventDto(), dto => { }, () => true, EventUploader.UploadPriority.RealTime);
+
+                Assert.Throws<AggregateException>(() => cancelled.Wait());
+                Rig.Eventually(() => attempts == 3);
             }
         }
 

@@ -1131,7 +1131,7 @@ namespace Brarovo.Front.Api.GarmeZa
         return new DirectIoResult { Document = result };
       }
       LogError($"Command {task.Command.Name} is not supported");
-      throw new ArgumentException("task", "Command " + task.Command.Name + " is not supported");
+      throw new ArgumentException("Command " + task.Command.Name + " is not supported", "task");
     }
 
     //Распечатывает предварительный чек.
@@ -1872,7 +1872,7 @@ namespace Brarovo.Front.Api.GarmeZa
 
         if (!string.IsNullOrWhiteSpace(sale.Comment))
         {
-          var element = new XElement(new XElement(Constants.FontTags.F0, sale.Comment));
+          var element = new XElement("doc", new XElement(Constants.FontTags.F0, sale.Comment));
           PrintTextLines(element, true); //комментарий к позиции
         }
         itemsPrinted++;
@@ -2106,12 +2106,12 @@ namespace Brarovo.Front.Api.GarmeZa
       {
         throw new DeviceException(IxrinixResources.ErrorCashierNotRegistered);
       }
-      SetCashier(operatorName);
       PluginContext.Log.Info($"SendEvent - id={eventEntity.Order}, retryCount={eventEntity.UploadErrorCount}");
       try
       {
         lock (gate)
         {
+          SetCashier(operatorName);
           Check(fiscalUnit.SendOrderEvent(serializedEvent));
         }
         Services.Instance.Storage.DeleteSendEvent(dto);

@@ -258,7 +258,7 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
                             request.Tcs.TrySetCanceled();
                             requestsCopy.Remove(request);
                             requests.Remove(request);
-                            return (null, null);
+                            continue;
                         }
                     }
                     return (task, request);
@@ -269,7 +269,7 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
                     if (request.Priority == UploadPriority.RealTime)
                     {
                         PluginContext.Log.Info("SelectNextUploadDto - request completed, no more items to upload");
-                        request.Tcs.SetResult(Unit.Default);
+                        request.Tcs.TrySetResult(Unit.Default);
                         requestsCopy.Remove(request);
                         requests.Remove(request);
                     }

@@ -176,6 +176,8 @@ namespace Brarovo.Front.Api.Data.Orders
         IReadOnlyList<IOrderModifierItem> CommonModifiers { get; }
         IOrderCompoundItemComponent PrimaryComponent { get; }
         IOrderCompoundItemComponent SecondaryComponent { get; }
+        bool Deleted { get; }
+        IDeletionMethod DeletionMethod { get; }
     }
 
     public interface IOrder

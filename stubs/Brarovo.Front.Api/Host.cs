@@ -414,6 +414,8 @@ namespace Brarovo.Front.Api.Host
         IReadOnlyList<IOrderModifierItem> IOrderCompoundItem.CommonModifiers => CommonModifiers;
         public IOrderCompoundItemComponent PrimaryComponent { get; set; }
         public IOrderCompoundItemComponent SecondaryComponent { get; set; }
+        public bool Deleted { get; set; }
+        public IDeletionMethod DeletionMethod { get; set; }
     }
 
     public sealed class Order : IOrder

@@ -56,11 +56,11 @@ namespace Brarovo.Front.Api.GarmeZa.Helpers
             ? compoundItem.Amount
             : compoundItem.Amount * 0.5m;
 
-          foreach (var item in CreateCompoundItemsDto(primaryItem, orderId, compoundItem.Kitchen, componentAmount, discountItems))
+          foreach (var item in CreateCompoundItemsDto(primaryItem, orderId, compoundItem, componentAmount, discountItems))
             yield return item;
 
           if (secondaryItem != null)
-            foreach (var item in CreateCompoundItemsDto(secondaryItem, orderId, compoundItem.Kitchen, componentAmount, discountItems))
+            foreach (var item in CreateCompoundItemsDto(secondaryItem, orderId, compoundItem, componentAmount, discountItems))
               yield return item;
 
           break;
@@ -144,7 +144,7 @@ namespace Brarovo.Front.Api.GarmeZa.Helpers
 
     private static bool IsSurcharge(decimal increase, decimal discount, decimal itemPrice, decimal productPrice) => increase > discount || itemPrice > productPrice;
 
-    private static OrderStateItemDto CreateCompoundItemDto(IOrderCompoundItemComponent component, Guid orderId, IRestaurantSection kitchen, decimal amount, IReadOnlyList<IAppliedDiscountItem> discountItems)
+    private static OrderStateItemDto CreateCompoundItemDto(IOrderCompoundItemComponent component, Guid orderId, IOrderCompoundItem compoundItem, decimal amount, IReadOnlyList<IAppliedDiscountItem> discountItems)
     {
       var (discount, increase) = GetPriceModifiers(component.Id, discountItems);
       var isSurcharge = IsSurcharge(increase, discount, component.Price, component.Product.Price);
@@ -157,19 +157,20 @@ namespace Brarovo.Front.Api.GarmeZa.Helpers
         Name = component.Product.Name,
         Price = isSurcharge ? ((component.Cost + increase - discount) / amount).MoneyRound() : component.Product.Price,
         Units = component.Product.MeasuringUnitName,
-        Section = GetFiscalSection(component.Product, kitchen),
+        Section = GetFiscalSection(component.Product, compoundItem.Kitchen),
         TaxPercent = component.TaxPercent,
         SumBeforeDiscount = isSurcharge ? component.Cost + increase - discount : component.Cost,
         SumAfterDiscount = component.Cost + increase - discount,
         IsDeletedBeforePrint = false,
-        IsDeletedAfterPrint = false,
-        IsMovedToAnotherOrder = false
+        IsDeletedAfterPrint = compoundItem.Deleted,
+        IsMovedToAnotherOrder = false,
+        DeletionReason = compoundItem.DeletionMethod?.Comment
       };
     }
 
-    private static IEnumerable<OrderStateItemDto> CreateCompoundItemsDto(IOrderCompoundItemComponent component, Guid orderId, IRestaurantSection kitchen, decimal componentAmount, IReadOnlyList<IAppliedDiscountItem> discountItems)
+    private static IEnumerable<OrderStateItemDto> CreateCompoundItemsDto(IOrderCompoundItemComponent component, Guid orderId, IOrderCompoundItem compoundItem, decimal componentAmount, IReadOnlyList<IAppliedDiscountItem> discountItems)
     {
-      yield return CreateCompoundItemDto(component, orderId, kitchen, componentAmount, discountItems);
+      yield return CreateCompoundItemDto(component, orderId, compoundItem, componentAmount, discountItems);
       foreach (var modifier in component.Modifiers)
         yield return CreateProductModifierItemDto(modifier, orderId, discountItems);
     }

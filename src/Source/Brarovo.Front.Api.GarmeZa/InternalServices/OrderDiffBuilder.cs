@@ -45,7 +45,7 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
 
             foreach (var itemAfter in stateAfter.OrderItems.Where(orderItem => !orderItem.IsDeletedOrMoved()))
             {
-                var item = stateAfterOpen.OrderItems.FirstOrDefault(itm => itm.OrderItemId == itemAfter.OrderItemId);
+                var item = stateAfterOpen.OrderItems.FirstOrDefault(itm => itm.OrderItemId == itemAfter.OrderItemId && !itm.IsDeletedOrMoved());
 
                 if (item != null && item.Amount != itemAfter.Amount)
                 {
@@ -183,7 +183,7 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
 
             new List<OrderStateItemDto>(itemsBefore).Replace(itemBefore, updatedItemBefore);
 
-            var sendEvent1 = CreateEvent(state, type, GetResultSum(itemsBefore) + sum, GetResultSum(itemsBefore), GetDiscountSum(itemsBefore), eventItems);
+            var sendEvent1 = CreateEvent(state, type, GetResultSum(itemsBefore) + (type == SendEventType.ItemsAdd ? sum : -sum), GetResultSum(itemsBefore), GetDiscountSum(itemsBefore), eventItems);
             var sendEvent2 = CreateEvent(state, SendEventType.InfoEdit, GetResultSum(itemsAfter), sendEvent1.ResultSum, GetDiscountSum(itemsAfter), null);
 
             return new List<SendEventDto> { sendEvent1, sendEvent2 };
