@@ -844,18 +844,18 @@ namespace Brarovo.Front.Api.GarmeZa
         TryGetFiscalDataExAsDecimal(FiscalInfoType.CashSum, 1, out cashSum);
 
         decimal? salesSumInCents;
-        var sallesEmpty = TryGetFiscalDataExAsDecimal(FiscalInfoType.SalesSum, 0, out salesSumInCents);
+        var salesParsed = TryGetFiscalDataExAsDecimal(FiscalInfoType.SalesSum, 0, out salesSumInCents);
 
         decimal? refundSum;
-        var refundEmpty = TryGetFiscalDataExAsDecimal(FiscalInfoType.RefundsSum, 0, out refundSum);
+        var refundParsed = TryGetFiscalDataExAsDecimal(FiscalInfoType.RefundsSum, 0, out refundSum);
 
         decimal? receivedDepositPaymentSum;
-        var receivedDepositPaymentEmpty = TryGetFiscalDataExAsDecimal(FiscalInfoType.DepisitIncomeSum, 0, out receivedDepositPaymentSum);
+        var receivedDepositPaymentParsed = TryGetFiscalDataExAsDecimal(FiscalInfoType.DepisitIncomeSum, 0, out receivedDepositPaymentSum);
 
         decimal? refundedDepositPaymentSum;
-        var refundedDepositPaymentEmpty = TryGetFiscalDataExAsDecimal(FiscalInfoType.DepisitOutcomeSum, 0, out refundedDepositPaymentSum);
+        var refundedDepositPaymentParsed = TryGetFiscalDataExAsDecimal(FiscalInfoType.DepisitOutcomeSum, 0, out refundedDepositPaymentSum);
 
-        decimal? totalIncomeSum = (sallesEmpty && refundEmpty && receivedDepositPaymentEmpty && refundedDepositPaymentEmpty)
+        decimal? totalIncomeSum = (salesParsed && refundParsed && receivedDepositPaymentParsed && refundedDepositPaymentParsed)
                                     ? (salesSumInCents / CurrencyCents - refundSum) + receivedDepositPaymentSum - refundedDepositPaymentSum
                                     : null;
         
@@ -1122,7 +1122,7 @@ namespace Brarovo.Front.Api.GarmeZa
         }
         var sendEventsCount = Services.Instance.Storage.CalcSendEventsCount();
         result.Lines.Add(string.Format(IxrinixResources.EventUploadCount, sendEventsCount));
-        var lastEventUploadError = Services.Instance.EventUploader.LastUpdateErrorCode;
+        var lastEventUploadError = Services.Instance.EventUploader.LastUploadErrorCode;
         if (lastEventUploadError.HasValue)
         {
             TryGetErrorDescription(lastEventUploadError.Value, out string errorDescription);
@@ -1355,14 +1355,14 @@ namespace Brarovo.Front.Api.GarmeZa
       }
     }
 
-    private void BeforeOrderDelete((IOrder order, IUser cashier, IViewManager viewManager) x)
+    private void BeforeOrderDelete((IOrder order, IUser cashier, IViewManager viewManager) args)
     {
-      PluginContext.Log.Info($"BeforeOrderDelete number={x.order.Number}");
+      PluginContext.Log.Info($"BeforeOrderDelete number={args.order.Number}");
       try
       {
         CheckDeviceReadyOrReset(true);
         Services.Instance.EventUploader.WaitUpload(
-          () => OrderEventDtoSelectHandler(x.order.Id), 
+          () => OrderEventDtoSelectHandler(args.order.Id), 
           SendEventHandler, 
           RealtimeEventDtoCheckCancel
         );
@@ -1381,14 +1381,14 @@ namespace Brarovo.Front.Api.GarmeZa
       PluginContext.Log.Info("BeforeOrderDelete.completed");
     }
 
-    private void BeforeServiceCheque((IOrder order, IReadOnlyCollection<IOrderCookingItem> cookingItems, IViewManager viewManager) x)
+    private void BeforeServiceCheque((IOrder order, IReadOnlyCollection<IOrderCookingItem> cookingItems, IViewManager viewManager) args)
     {
-      PluginContext.Log.Info($"BeforeServiceCheque number={x.order.Number}");
+      PluginContext.Log.Info($"BeforeServiceCheque number={args.order.Number}");
       try
       {
         CheckDeviceReadyOrReset(true);
         Services.Instance.EventUploader.WaitUpload(
-          () => OrderEventDtoSelectHandler(x.order.Id), 
+          () => OrderEventDtoSelectHandler(args.order.Id), 
           SendEventHandler, 
           RealtimeEventDtoCheckCancel
         );
@@ -1401,21 +1401,21 @@ namespace Brarovo.Front.Api.GarmeZa
           throw;
         }
         PluginContext.Log.Error(deviceException.Message);
-        x.viewManager.ShowErrorPopup(string.Format(IxrinixResources.ServiceChequeErrorFormat, deviceException.Message));
+        args.viewManager.ShowErrorPopup(string.Format(IxrinixResources.ServiceChequeErrorFormat, deviceException.Message));
         throw new OperationCanceledException(
           string.Format(IxrinixResources.ServiceChequeErrorFormat, deviceException.Message));
       }
       PluginContext.Log.Info("BeforeServiceCheque.completed");
     }
 
-    private void BeforeOrderBill((IOrder order, IUser cashier, IOperationService operationService, IViewManager viewManager) x)
+    private void BeforeOrderBill((IOrder order, IUser cashier, IOperationService operationService, IViewManager viewManager) args)
     {
-      PluginContext.Log.Info($"BeforeOrderBill number={x.order.Number}");
+      PluginContext.Log.Info($"BeforeOrderBill number={args.order.Number}");
       try
       {
         CheckDeviceReadyOrReset(true);
         Services.Instance.EventUploader.WaitUpload(
-          () => OrderEventDtoSelectHandler(x.order.Id), 
+          () => OrderEventDtoSelectHandler(args.order.Id), 
           SendEventHandler, 
           RealtimeEventDtoCheckCancel
         );
@@ -1428,7 +1428,7 @@ namespace Brarovo.Front.Api.GarmeZa
           throw;
         }
         PluginContext.Log.Error(deviceException.Message);
-        x.viewManager.ShowErrorPopup(string.Format(IxrinixResources.BillErrorFormat, deviceException.Message));
+        args.viewManager.ShowErrorPopup(string.Format(IxrinixResources.BillErrorFormat, deviceException.Message));
         throw new OperationCanceledException(
           string.Format(IxrinixResources.BillErrorFormat, deviceException.Message));
       }
@@ -1702,7 +1702,7 @@ namespace Brarovo.Front.Api.GarmeZa
 
       LogInfo("PrintCancellationCheque.completed");
     }
-    private TextDocumentExtensions TextDocumentPrinting((Guid printingDeviceInfoId, Document document) x)
+    private TextDocumentExtensions TextDocumentPrinting((Guid printingDeviceInfoId, Document document) args)
     {
       lock (gate)
       {
@@ -1712,9 +1712,9 @@ namespace Brarovo.Front.Api.GarmeZa
         if (currentUser != null)
           SetCashier(currentUser.Name);
 
-        if (!cachedPrintingDevicesInfo.TryGetValue(x.printingDeviceInfoId, out var printingDeviceInfo))
+        if (!cachedPrintingDevicesInfo.TryGetValue(args.printingDeviceInfoId, out var printingDeviceInfo))
         {
-          if (x.printingDeviceInfoId == DeviceId)
+          if (args.printingDeviceInfoId == DeviceId)
           {
             printingDeviceInfo.isCashRegister = true;
           }
@@ -1722,7 +1722,7 @@ namespace Brarovo.Front.Api.GarmeZa
           {
             try
             {
-              var cashRegisterInfo = PluginContext.Operations.TryGetCashRegisterInfoById(x.printingDeviceInfoId);
+              var cashRegisterInfo = PluginContext.Operations.TryGetCashRegisterInfoById(args.printingDeviceInfoId);
               printingDeviceInfo.isCashRegister = cashRegisterInfo != null && cashRegisterInfo.IsVirtual == false;
             }
             catch (Exception ex)
@@ -1730,8 +1730,8 @@ namespace Brarovo.Front.Api.GarmeZa
               PluginContext.Log.Warn("Can't execute TryGetCashRegisterInfoById: " + ex.Message);
             }
           }
-          printingDeviceInfo.deviceInfo = PluginContext.Operations.TryGetPrintingDeviceInfoById(x.printingDeviceInfoId);
-          cachedPrintingDevicesInfo.Add(x.printingDeviceInfoId, printingDeviceInfo);
+          printingDeviceInfo.deviceInfo = PluginContext.Operations.TryGetPrintingDeviceInfoById(args.printingDeviceInfoId);
+          cachedPrintingDevicesInfo.Add(args.printingDeviceInfoId, printingDeviceInfo);
         }
 
         if (printingDeviceInfo.isCashRegister)
@@ -1743,7 +1743,7 @@ namespace Brarovo.Front.Api.GarmeZa
         Document preprocessedDocument;
         try
         {
-          preprocessedDocument = PluginContext.Operations.FormatDocumentOnPrintingDevice(printingDeviceInfo.deviceInfo, x.document);
+          preprocessedDocument = PluginContext.Operations.FormatDocumentOnPrintingDevice(printingDeviceInfo.deviceInfo, args.document);
         }
         catch (Exception e)
         {
@@ -1763,8 +1763,8 @@ namespace Brarovo.Front.Api.GarmeZa
 
         var beforeDocument = header;
 
-        var textBeforeCenterElement = new XElement("center");
-        var afterDocument = new XElement("doc", textBeforeCenterElement);
+        var footerCenterElement = new XElement("center");
+        var afterDocument = new XElement("doc", footerCenterElement);
         Check(fiscalUnit.GetFiscalInfoEx(20, 2048, out var footerInfo));
         if (footerInfo.Count > 0)
         {
@@ -1773,7 +1773,7 @@ namespace Brarovo.Front.Api.GarmeZa
           PluginContext.Log.Info($"Footer lines ({footerLines.Length}):");
           foreach (var line in footerLines)
           {
-            textBeforeCenterElement.Add(new XElement(Constants.FontTags.F0, line.Trim()));
+            footerCenterElement.Add(new XElement(Constants.FontTags.F0, line.Trim()));
             PluginContext.Log.Info(line);
           }
 
@@ -1836,10 +1836,10 @@ namespace Brarovo.Front.Api.GarmeZa
         var currentDiscountType = currentDiscount == 0m
                                      ? DiscountType.DiscountTypeNo
                                      : DiscountType.SumDiscount;
-        var currentPossition = currentPosition++;
+        var itemPosition = currentPosition++;
         var vatId = GetTaxId(sale);
 
-        Check(fiscalUnit.PrintRecNewItem(currentPossition, productName, amount, productPrice,
+        Check(fiscalUnit.PrintRecNewItem(itemPosition, productName, amount, productPrice,
           vatId,
           string.Empty, // Цена за единицу товара с учетом последующих скидок и наценок
           sale.Section - 1, // id отдела
@@ -1852,10 +1852,10 @@ namespace Brarovo.Front.Api.GarmeZa
         // Если есть начисление сервиса, печатаем его отдельной позицией
         if (currentIncrease != decimal.Zero)
         {
-          currentPossition = currentPosition++;
+          itemPosition = currentPosition++;
           var serviceProduct = FindServiceProduct(sale.ProductId);
 
-          Check(fiscalUnit.PrintRecNewItem(currentPossition,
+          Check(fiscalUnit.PrintRecNewItem(itemPosition,
             serviceProduct?.Name ?? IxrinixResources.DefaultServiceChargeName, // Наименование товара
             1, // кол-во товара
             currentIncrease, // цена за единицу товара
@@ -1900,10 +1900,10 @@ namespace Brarovo.Front.Api.GarmeZa
                             ? DiscountType.DiscountTypeNo
                             : DiscountType.SumDiscount;
 
-        var currentPossition = currentPosition++;
+        var itemPosition = currentPosition++;
         var vatId = GetTaxIdOrDefault(item);
 
-        Check(fiscalUnit.PrintRecNewItem(currentPossition, item.Name, item.Amount, item.Price,
+        Check(fiscalUnit.PrintRecNewItem(itemPosition, item.Name, item.Amount, item.Price,
           vatId,
           string.Empty, // Цена за единицу товара с учетом последующих скидок и наценок
           item.Section, // id отдела
@@ -1919,7 +1919,7 @@ namespace Brarovo.Front.Api.GarmeZa
         if (voidItems)
         {
           var currentPositionVoid = currentPosition++;
-          Check(fiscalUnit.PrintItemNewVoid(currentPositionVoid, currentPossition), true);
+          Check(fiscalUnit.PrintItemNewVoid(currentPositionVoid, itemPosition), true);
           
           itemsPrinted++;
         }

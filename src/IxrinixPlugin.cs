@@ -52,13 +52,13 @@ namespace Brarovo.Front.Api.GarmeZa
             }
 
             subscriptions.Push(Services.Instance.Notifications.SubscribeOrderChanged(OrderChanged));
-            subscriptions.Push(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc => ReinitializeCultureSubscribe(xc.Item1, xc.Item2)));
+            subscriptions.Push(PluginContext.Notifications.CurrentCultureChanged.Subscribe(cultures => ReinitializeCulture(cultures.Item1, cultures.Item2)));
             Services.Instance.Storage.UpdateScript_RMS54230();
             PluginContext.Log.Info("Ixrinix factory: code=" + cashRegisterFactory.FactoryCode + ", description='" +
                 cashRegisterFactory.Description + "' was successfully registered on server.");
         }
 
-        private void ReinitializeCultureSubscribe(CultureInfo culture = null, CultureInfo uiCulture = null)
+        private void ReinitializeCulture(CultureInfo culture = null, CultureInfo uiCulture = null)
         {
             if (culture == null && uiCulture == null)
             {

@@ -49,7 +49,7 @@ namespace Brarovo.Front.Api.GarmeZa.Tests
             Services.Instance.Init();
             subscriptions.Push(Services.Instance);
             subscriptions.Push(Services.Instance.Notifications.SubscribeOrderChanged(PluginMethod<Func<EntityChangedEventArgs<IOrder>, bool>>("OrderChanged")));
-            var reinitializeCulture = PluginMethod<Action<CultureInfo, CultureInfo>>("ReinitializeCultureSubscribe");
+            var reinitializeCulture = PluginMethod<Action<CultureInfo, CultureInfo>>("ReinitializeCulture");
             subscriptions.Push(PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc => reinitializeCulture(xc.Item1, xc.Item2)));
             Services.Instance.Storage.UpdateScript_RMS54230();
 

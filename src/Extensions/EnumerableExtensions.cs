@@ -48,7 +48,5 @@ namespace Brarovo.Front.Api.GarmeZa.Extensions
         source[index] = newValue;
       }
     }
-
-    internal static byte[] ToByteArray(this string source, Encoding encoding) => encoding.GetBytes(source).Concat(new byte[] { 0 }).ToArray();
   }
 }

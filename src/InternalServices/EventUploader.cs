@@ -53,7 +53,7 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
         private bool wasOrderChanged;
         private string cashierName;
 
-        public int? LastUpdateErrorCode { get; private set; }
+        public int? LastUploadErrorCode { get; private set; }
 
         public Task StartUploadRequest(Func<SendEventDto> onSelect, Action<SendEventDto> onUpload, Func<bool> onCheckCancel, UploadPriority priority)
         {
@@ -179,7 +179,7 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
                 {
                     request.OnUpload(queueItem);
                     success = true;
-                    LastUpdateErrorCode = 0;
+                    LastUploadErrorCode = 0;
                     if (wasErrorNotification || wasErrorNotificationAfterOrderChanged)
                     {
                         PluginContext.Operations.AddNotificationMessage(IxrinixResources.UploadResumeNotification, IxrinixResources.NotificationPluginName, Constants.UploadResumeMessageTimeout);
@@ -196,7 +196,7 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
             }
             catch (DeviceException ex)
             {
-                LastUpdateErrorCode = (int)ex.InternalErrorCode;
+                LastUploadErrorCode = (int)ex.InternalErrorCode;
                 lock (gate)
                 {
                     if (request != null && request.Priority == UploadPriority.RealTime)
@@ -248,8 +248,8 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
             while (i < requestsCopy.Count)
             {
                 var request = requestsCopy[i];
-                var task = request.OnSelect.Invoke();
-                if (task != null)
+                var queueItem = request.OnSelect.Invoke();
+                if (queueItem != null)
                 {
                     if (request.OnCheckCancel())
                     {
@@ -261,7 +261,7 @@ namespace Brarovo.Front.Api.GarmeZa.InternalServices
                             continue;
                         }
                     }
-                    return (task, request);
+                    return (queueItem, request);
                 }
 
                 lock (gate)

@@ -388,7 +388,7 @@ namespace Brarovo.Front.Api.GarmeZa.Protocol
         /// </summary>
         public int PrintDepositReceive(string name, decimal quantity, decimal price)
         {
-            return ExecWithCheck(() => printDepositReceive(name.ToByteArray(encoding), (double)quantity, (double)price),
+            return ExecWithCheck(() => printDepositReceive(name.ToNullTerminatedByteArray(encoding), (double)quantity, (double)price),
                 $"name={name}, quantity={quantity}, price={price}");
         }
 
@@ -397,7 +397,7 @@ namespace Brarovo.Front.Api.GarmeZa.Protocol
         /// </summary>
         public int PrintDepositRefund(string name, decimal quantity, decimal price)
         {
-            return ExecWithCheck(() => printDepositRefund(name.ToByteArray(encoding), (double)quantity, (double)price));
+            return ExecWithCheck(() => printDepositRefund(name.ToNullTerminatedByteArray(encoding), (double)quantity, (double)price));
         }
 
         /// <summary>
@@ -554,7 +554,7 @@ namespace Brarovo.Front.Api.GarmeZa.Protocol
         /// </summary>
         public int PrintNonFiscalLineIiko(string line, int attr)
         {
-            return ExecWithCheck(() => printNonFiscalLineIiko(line.ToByteArray(encoding), attr), $"line={line}, attr={attr}");
+            return ExecWithCheck(() => printNonFiscalLineIiko(line.ToNullTerminatedByteArray(encoding), attr), $"line={line}, attr={attr}");
         }
 
         private T LoadProc<T>(string name)
