@@ -322,13 +322,13 @@ namespace Brarovo.Front.Api.GarmeZa
       }
       Settings = new IxrinixSettings(settings);
 
-      font0Width = (int)(Settings.Font0Width?.Value ?? 40);
-      font1Width = (int)(Settings.Font1Width?.Value ?? 40);
-      font2Width = (int)(Settings.Font2Width?.Value ?? 30);
+      font0Width = (int)(Settings.Font0Width?.Value ?? Constants.DefaultFont0Width);
+      font1Width = (int)(Settings.Font1Width?.Value ?? Constants.DefaultFont1Width);
+      font2Width = (int)(Settings.Font2Width?.Value ?? Constants.DefaultFont2Width);
 
-      font0Attribute = (int)(Settings.Font0Attributes?.Value ?? 0x40);
-      font1Attribute = (int)(Settings.Font1Attributes?.Value ?? 0x50);
-      font2Attribute = (int)(Settings.Font2Attributes?.Value ?? 0x60);
+      font0Attribute = (int)(Settings.Font0Attributes?.Value ?? Constants.DefaultFont0Attribute);
+      font1Attribute = (int)(Settings.Font1Attributes?.Value ?? Constants.DefaultFont1Attribute);
+      font2Attribute = (int)(Settings.Font2Attributes?.Value ?? Constants.DefaultFont2Attribute);
 
       font0Attribute = font0Attribute & 0x7F; //Шрифт 0 без эмфазиса
       font1Attribute = font1Attribute & 0x7F; //Шрифт 1 без эмфазиса
@@ -357,21 +357,21 @@ namespace Brarovo.Front.Api.GarmeZa
         var tagValue = element.Value;
         switch (tagName)
         {
-          case "f0":
-          case "f1":
-          case "f2":
+          case Constants.FontTags.F0:
+          case Constants.FontTags.F1:
+          case Constants.FontTags.F2:
             PrintLine(string.IsNullOrEmpty(tagValue) ? "\n" : tagValue, tagName, isFiscalReceipt);
             break;
           case "pagecut":
             LogWarn("pagecut not supported");
             break;
           case "barcode":
-            Check(fiscalUnit.PrintBarCodeTg2480(1, 1, 100, 1, tagValue));
+            Check(fiscalUnit.PrintBarCodeTg2480(Constants.BarCodeType1, Constants.BarCodeHriBottom, Constants.BarCodeHeight100, Constants.BarCodeBarWidth, tagValue));
             break;
           case "qrcode":
             var sizeRaw = tagAttributes.TryGetValue("size", out string size) ? size : string.Empty;
             var qrCodeSize = GetQrSize(sizeRaw);
-            Check(fiscalUnit.PrintQRCode(qrCodeSize, 1, tagValue));
+            Check(fiscalUnit.PrintQRCode(qrCodeSize, Constants.QrCodeAlignmentCenter, tagValue));
             break;
           default:
             LogWarn("invalid tag: " + tagName);
@@ -540,7 +540,7 @@ namespace Brarovo.Front.Api.GarmeZa
 
         var encodingName = Settings.DeviceEncoding.Value;
         if (string.IsNullOrEmpty(encodingName))
-          encodingName = "windows-1257";
+          encodingName = Constants.DefaultEncodingName;
 
         try
         {
@@ -1761,8 +1761,6 @@ namespace Brarovo.Front.Api.GarmeZa
         }
         Check(fiscalUnit.EndNonFiscalDocNoPrint());
 
-        var beforeDocument = header;
-
         var footerCenterElement = new XElement("center");
         var afterDocument = new XElement("doc", footerCenterElement);
         Check(fiscalUnit.GetFiscalInfoEx(20, 2048, out var footerInfo));
@@ -1778,7 +1776,7 @@ namespace Brarovo.Front.Api.GarmeZa
           }
 
           PluginContext.Log.Info("TextDocumentPrinting.comleted");
-          return new TextDocumentExtensions { BeforeDocument = beforeDocument, AfterDocument = afterDocument };
+          return new TextDocumentExtensions { BeforeDocument = header, AfterDocument = afterDocument };
         }
 
         PluginContext.Log.Info("TextDocumentPrinting.completed with null");
@@ -1962,7 +1960,7 @@ namespace Brarovo.Front.Api.GarmeZa
 
     private static int GetQrSize(string size)
     {
-      return Constants.QrCodeSizes.TryGetValue(size, out var qrSize) ? qrSize : 4;
+      return Constants.QrCodeSizes.TryGetValue(size, out var qrSize) ? qrSize : Constants.DefaultQrSize;
     }
 
     private (string fontTag, bool isCenterExpected) GetFontOrDefault(int deviceFontAttribute)

@@ -1,3 +1,4 @@
+using Brarovo.Front.Api.GarmeZa.Protocol;
 using Brarovo.Front.Api.GarmeZa.Resources;
 using Brarovo.Front.Api.Data.Device.Results;
 using Brarovo.Front.Api.Data.Device.Settings;
@@ -39,7 +40,7 @@ namespace Brarovo.Front.Api.GarmeZa
         {
             Name = "DeviceEncoding",
             Label = IxrinixResources.DeviceEncodingLabel,
-            Value = "windows-1257"
+            Value = Constants.DefaultEncodingName
         };
 
         public DeviceStringSetting DeviceEncoding
@@ -55,7 +56,7 @@ namespace Brarovo.Front.Api.GarmeZa
         private static readonly DeviceNumberSetting DefaultFont0Attributes = new DeviceNumberSetting
         {
             Name = "Font0Attributes",
-            Value = 64,
+            Value = Constants.DefaultFont0Attribute,
             Label = IxrinixResources.Font0AttributesLabel,
             MaxValue = 999,
             MinValue = 1,
@@ -70,7 +71,7 @@ namespace Brarovo.Front.Api.GarmeZa
         private static readonly DeviceNumberSetting DefaultFont1Width = new DeviceNumberSetting
         {
             Name = "Font1Width",
-            Value = 40,
+            Value = Constants.DefaultFont1Width,
             Label = IxrinixResources.Font1WidthLabel,
             MaxValue = 999,
             MinValue = 1,
@@ -85,7 +86,7 @@ namespace Brarovo.Front.Api.GarmeZa
         private static readonly DeviceNumberSetting DefaultFont1Attributes = new DeviceNumberSetting
         {
             Name = "Font1Attributes",
-            Value = 80,
+            Value = Constants.DefaultFont1Attribute,
             Label = IxrinixResources.Font1AttributesLabel,
             MaxValue = 999,
             MinValue = 1,
@@ -100,7 +101,7 @@ namespace Brarovo.Front.Api.GarmeZa
         private static readonly DeviceNumberSetting DefaultFont2Width = new DeviceNumberSetting
         {
             Name = "Font2Width",
-            Value = 30,
+            Value = Constants.DefaultFont2Width,
             Label = IxrinixResources.Font2WidthLabel,
             MaxValue = 999,
             MinValue = 1,
@@ -115,7 +116,7 @@ namespace Brarovo.Front.Api.GarmeZa
         private static readonly DeviceNumberSetting DefaultFont2Attributes = new DeviceNumberSetting
         {
             Name = "Font2Attributes",
-            Value = 96,
+            Value = Constants.DefaultFont2Attribute,
             Label = IxrinixResources.Font2AttributesLabel,
             MaxValue = 999,
             MinValue = 1,
@@ -155,7 +156,7 @@ namespace Brarovo.Front.Api.GarmeZa
         {
             Name = "WarningZReportValue",
             Label = IxrinixResources.WarningZReportValue,
-            Value = 1450
+            Value = Constants.WarningZReportNumber
         };
         public DeviceNumberSetting WarningZReportValue
         {
@@ -166,7 +167,7 @@ namespace Brarovo.Front.Api.GarmeZa
         {
             Name = "BlockZReportValue",
             Label = IxrinixResources.BlockZReportValue,
-            Value = 1500
+            Value = Constants.BlockZReportNumber
         };
 
         public DeviceNumberSetting BlockZReportValue
